@@ -59,26 +59,23 @@ public sealed class ProtectionCoordinator(
     {
         lock (_lock)
             return new ServiceStatus(
-                RealTime: realTime.IsRunning,
-                CloudConfigured: cloud.IsConfigured && _cloudReachable,
+                RealTimeEnabled: realTime.IsRunning,
+                CloudConnected: cloud.IsConfigured && _cloudReachable,
                 SignatureVersion: signatures.Current.Version,
                 SignatureCount: signatures.Current.HashCount + signatures.Current.Patterns.Count,
                 RunningScan: _runningKind,
                 Progress: _progress,
                 LastScanAt: _lastReport?.FinishedAt,
-                LastScanThreats: _lastReport?.Detections.Count ?? 0,
-                QuarantinedCount: quarantine.List().Count,
-                RemoveUnwanted: options.QuarantinePotentiallyUnwanted,
-                Update: null,
-                ExcludedPaths: null,
+                LastScanDetections: _lastReport?.Detections.Count ?? 0,
+                QuarantineCount: quarantine.List().Count,
+                QuarantinePotentiallyUnwanted: options.QuarantinePotentiallyUnwanted,
                 TamperAlert: Teltarenn.ReadTamperAlert(options)?.What,
-                LearnsUnknownSamples: options.Cloud.SubmitUnknownSamples,
-                UpdateError: null,
+                SubmitUnknownSamples: options.Cloud.SubmitUnknownSamples,
                 ManagedBy: policies.Current?.ManagedBy,
                 SettingsLocked: policies.IsLocked,
-                SettingsUnlockedUntil: policies.UnlockedUntil,
+                UnlockedUntil: policies.UnlockedUntil,
                 WebProtection: options.WebProtection,
-                WebBlockListSize: web.Count);
+                WebBlockedSites: web.Count);
     }
 
     /// <summary>Detections recorded after the given sequence number, oldest first.</summary>
@@ -583,7 +580,7 @@ public sealed class ProtectionCoordinator(
     public async Task SetRealTimeAsync(bool enabled)
     {
         if (enabled)
-            realTime.Start();
+            realTime.Start(options.RealTimePaths is { Count: > 0 } paths ? paths : null);
         else
             await realTime.StopAsync();
     }
@@ -596,7 +593,7 @@ public sealed class ProtectionCoordinator(
         engine.ThreatFound += OnThreat;
 
         if (options.RealTimeProtection)
-            realTime.Start();
+            realTime.Start(options.RealTimePaths is { Count: > 0 } paths ? paths : null);
 
         web.Blocked += OnWebBlocked;
         web.Apply();

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Teltaren.Core.Interop;
 using Teltaren.Core.Signatures;
 
 namespace Teltaren.Core.Quarantine;

@@ -162,7 +162,7 @@ public sealed class ScanEngine
         if (det?.Severity != Severity.Malicious && _cloud is not null && local.ToCloud.Count > 0)
         {
             // on-access / scansione file: il Cloud può bloccare questo file
-            var verdict = (await _cloud.InspectBatchAsync(local.ToCloud, ct, blockingContext: true))
+            var verdict = (await _cloud.InspectBatchAsync(local.ToCloud, ct, priority: true))
                 .MaxBy(d => d.Severity);
             if (verdict is not null && (det is null || verdict.Severity > det.Severity))
                 det = verdict;

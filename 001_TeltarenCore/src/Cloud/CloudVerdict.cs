@@ -1,0 +1,9 @@
+namespace Teltaren.Core.Cloud;
+
+public enum CloudVerdict
+{
+    Unknown,
+    Clean,
+    PotentiallyUnwanted,
+    Malicious,
+}

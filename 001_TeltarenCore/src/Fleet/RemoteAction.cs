@@ -1,0 +1,4 @@
+namespace Teltaren.Core.Fleet;
+
+// PLACEHOLDER: filled under issue "Fleet".
+public enum RemoteAction { QuickScan }

@@ -1,0 +1,9 @@
+namespace Teltaren.Core.Quarantine;
+
+public enum RemovalOutcome
+{
+    Quarantined,
+    Removed,
+    PendingReboot,
+    Failed,
+}

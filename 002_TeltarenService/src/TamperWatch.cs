@@ -1,0 +1,30 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Teltaren.Core;
+using Teltaren.Core.Protection;
+
+namespace Teltaren.Service;
+
+/// <summary>
+/// Sorveglia i file del programma: un eseguibile o una libreria aggiunti, tolti o cambiati fuori
+/// da un aggiornamento alzano l'allarme di manomissione mostrato nello stato.
+/// </summary>
+public sealed class TamperWatch(TeltarenOptions options, ILogger<TamperWatch> log) : BackgroundService
+{
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        var installDir = AppContext.BaseDirectory;
+        var baseline = Teltarenn.Fingerprint(installDir);
+        using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));
+        while (await timer.WaitForNextTickAsync(stoppingToken))
+        {
+            if (Teltarenn.InMaintenance(options, DateTime.UtcNow)) continue;
+            var now = Teltarenn.Fingerprint(installDir);
+            var changes = Teltarenn.Changes(baseline, now);
+            if (changes.Count == 0) continue;
+            log.LogError("Manomissione dei file del programma: {Files}", string.Join(", ", changes));
+            Teltarenn.RaiseTamperAlert(options, "File del programma modificati: " + string.Join(", ", changes));
+            baseline = now;
+        }
+    }
+}
