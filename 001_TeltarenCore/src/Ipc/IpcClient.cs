@@ -6,10 +6,13 @@ namespace Teltaren.Core.Ipc;
 /// <summary>Client del pipe: una connessione per comando.</summary>
 public sealed class IpcClient
 {
+    /// <summary>Solo per i test: un pipe diverso da <see cref="IpcPipe.Name"/>.</summary>
+    internal string PipeName { get; init; } = IpcPipe.Name;
+
     public async Task<IpcResponse> SendAsync(IpcRequest request, CancellationToken ct = default)
     {
         await using var pipe = new NamedPipeClientStream(
-            ".", IpcPipe.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
+            ".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(10));
         await pipe.ConnectAsync(timeout.Token);

@@ -13,7 +13,9 @@ public sealed record IpcRequest(
     long? After = null,
     string[]? Ids = null,
     /// <summary>Admin password, for commands that require one.</summary>
-    string? Password = null);
+    string? Password = null,
+    /// <summary>Enrolment code, for Enroll.</summary>
+    string? Token = null);
 
 // `Data` carries a command-specific JSON payload; consumers call
 // IpcResponse.As<T>() to deserialize it into their typed result.
