@@ -50,7 +50,9 @@ public sealed class IpcTests : IAsyncLifetime
     public async Task Status_is_completed_with_version_and_install_folder()
     {
         var status = await _client.GetAsync<ServiceStatus>(new(IpcCommand.Status));
-        Assert.Equal("1.0.0", status.Version);
+        var updates = _host.Services.GetRequiredService<UpdateService>();
+        Assert.Equal(updates.CurrentVersion, status.Version);
+        Assert.Equal(updates.LastMessage, status.UpdateMessage);
         Assert.Equal(AppContext.BaseDirectory, status.InstallDir);
         Assert.Null(status.RunningScan);
     }
