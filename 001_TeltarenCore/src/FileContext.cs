@@ -19,10 +19,14 @@ public sealed class FileContext
         Path = System.IO.Path.GetFullPath(path);
         FileName = System.IO.Path.GetFileName(Path);
         _maxSize = maxSize;
-        using var s = Open();
-        Length = s.Length;
+        // la lunghezza dal file system: dispositivi e pipe (lunghezza 0) non si aprono nemmeno
+        Length = new FileInfo(Path).Length;
         var header = new byte[(int)Math.Min(HeaderSize, Length)];
-        s.ReadExactly(header);
+        if (header.Length > 0)
+        {
+            using var s = Open();
+            s.ReadExactly(header);
+        }
         Header = header;
     }
 
