@@ -5,6 +5,7 @@ public sealed class CompiledPattern
 {
     private readonly byte[] _bytes;
     private readonly bool[] _any;
+    private readonly int _first;
 
     public CompiledPattern(PatternSignature signature)
     {
@@ -18,6 +19,7 @@ public sealed class CompiledPattern
             if (tokens[i] == "??") _any[i] = true;
             else _bytes[i] = Convert.ToByte(tokens[i], 16);
         }
+        _first = Array.IndexOf(_any, false);
     }
 
     public PatternSignature Signature { get; }
@@ -25,13 +27,12 @@ public sealed class CompiledPattern
     /// <summary>Vero se il pattern compare in un punto qualsiasi dei dati.</summary>
     public bool IsMatch(ReadOnlySpan<byte> data)
     {
-        var first = Array.IndexOf(_any, false);
         for (var start = 0; start + _bytes.Length <= data.Length; start++)
         {
             // salto veloce fino al primo byte fisso
-            if (first >= 0)
+            if (_first >= 0)
             {
-                var next = data[(start + first)..].IndexOf(_bytes[first]);
+                var next = data[(start + _first)..].IndexOf(_bytes[_first]);
                 if (next < 0) return false;
                 start += next;
                 if (start + _bytes.Length > data.Length) return false;
