@@ -12,7 +12,7 @@ public sealed class BrowserNotificationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    private sealed class FakeRegistry : IRegistryReader, IRegistryWriter
+    internal sealed class FakeRegistry : IRegistryReader, IRegistryWriter
     {
         public Dictionary<string, (string Value, string Kind)> Values { get; } = [];
         public bool IsDomainJoined => false;
