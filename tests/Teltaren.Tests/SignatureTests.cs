@@ -12,7 +12,7 @@ public sealed class SignatureTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    private static string Sha(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+    internal static string Sha(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     [Fact]
     public async Task Incremental_updates_detect_by_hash_and_pattern_and_survive_a_restart()
