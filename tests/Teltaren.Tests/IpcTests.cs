@@ -6,6 +6,7 @@ using Teltaren.Core;
 using Teltaren.Core.Fleet;
 using Teltaren.Core.Ipc;
 using Teltaren.Core.Quarantine;
+using Teltaren.Core.Signatures;
 using Teltaren.Service;
 
 namespace Teltaren.Tests;
@@ -94,6 +95,49 @@ public sealed class IpcTests : IAsyncLifetime
         var status = await _client.GetAsync<ServiceStatus>(new(IpcCommand.Status));
         Assert.True(status.SettingsLocked);
         Assert.True(status.SubmitUnknownSamples);
+    }
+
+    [Fact]
+    public async Task Removal_sample_and_web_choices_are_kept_for_the_next_start()
+    {
+        foreach (var command in new[] { IpcCommand.SetRemoveUnwanted, IpcCommand.SetSubmitSamples, IpcCommand.SetWebProtection })
+            Assert.True((await _client.SendAsync(new(command, Enabled: true))).Ok);
+
+        var status = await _client.GetAsync<ServiceStatus>(new(IpcCommand.Status));
+        Assert.Equal((true, true, true), (status.QuarantinePotentiallyUnwanted, status.SubmitUnknownSamples, status.WebProtection));
+        var saved = UserPreferences.Load(new TeltarenOptions { DataDirectory = Path.Combine(_root, "data") });
+        Assert.Equal((true, true, true), (saved.QuarantinePotentiallyUnwanted, saved.SubmitUnknownSamples, saved.WebProtection));
+    }
+
+    [Fact]
+    public async Task Real_time_protection_quarantines_a_known_file_until_it_is_switched_off()
+    {
+        var watched = Directory.CreateDirectory(Path.Combine(_root, "watch")).FullName;
+        using var host = Service(Path.Combine(_root, "rt"), (o, _) => (o.RealTimeProtection, o.RealTimePaths) = (true, [watched]));
+        var pipe = _pipe + "-rt";
+        host.Services.GetServices<IHostedService>().OfType<IpcServer>().Single().PipeName = pipe;
+        host.Services.GetRequiredService<SignatureStore>().Apply(
+            new SignatureFile(1, [new HashSignature(SignatureTests.Sha("campione"), "Test.RealTime", Severity.Malicious)]));
+        var quarantine = host.Services.GetRequiredService<QuarantineManager>();
+        await host.StartAsync();
+        var client = new IpcClient { PipeName = pipe };
+        // ExecuteAsync gira su un altro thread: si aspetta che la protezione sia partita
+        for (var i = 0; i < 100 && !(await client.GetAsync<ServiceStatus>(new(IpcCommand.Status))).RealTimeEnabled; i++)
+            await Task.Delay(50);
+        await Task.Delay(250);
+
+        var first = Path.Combine(watched, "uno.exe");
+        File.WriteAllText(first, "campione");
+        for (var i = 0; i < 100 && quarantine.List().Count == 0; i++)
+            await Task.Delay(100);
+        Assert.Equal(first, Assert.Single(quarantine.List()).OriginalPath);
+
+        Assert.True((await client.SendAsync(new(IpcCommand.SetRealTime, Enabled: false))).Ok);
+        var second = Path.Combine(watched, "due.exe");
+        File.WriteAllText(second, "campione");
+        await Task.Delay(3000);
+        Assert.True(File.Exists(second));
+        await host.StopAsync();
     }
 
     [Fact]
