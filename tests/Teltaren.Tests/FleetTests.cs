@@ -23,8 +23,8 @@ public sealed class FleetTests : IDisposable
     public void Policy_locks_the_settings_until_the_admin_password_unlocks_them()
     {
         var salt = RandomNumberGenerator.GetBytes(16);
-        var hash = "pbkdf2-sha256$1000$" + Convert.ToBase64String(salt) + "$"
-            + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2("segreta", salt, 1000, HashAlgorithmName.SHA256, 32));
+        var hash = "pbkdf2-sha256$50000$" + Convert.ToBase64String(salt) + "$"
+            + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2("segreta", salt, 50000, HashAlgorithmName.SHA256, 32));
         Assert.True(Pbkdf2.Check("segreta", hash));
         Assert.False(Pbkdf2.Check("Segreta", hash));
 
@@ -42,6 +42,15 @@ public sealed class FleetTests : IDisposable
             Assert.Equal(UnlockResult.WrongPassword, store.TryUnlock("sbagliata"));
         Assert.Equal(UnlockResult.TooManyAttempts, store.TryUnlock("sbagliata"));
         Assert.Equal(UnlockResult.TooManyAttempts, store.TryUnlock("segreta"));
+
+        // Tentativi contemporanei: non più di cinque prima del blocco.
+        time.Advance(TimeSpan.FromMinutes(10));
+        var results = new UnlockResult[10];
+        var threads = Enumerable.Range(0, results.Length)
+            .Select(i => new Thread(() => results[i] = store.TryUnlock("sbagliata"))).ToList();
+        threads.ForEach(t => t.Start());
+        threads.ForEach(t => t.Join());
+        Assert.Equal(4, results.Count(r => r == UnlockResult.WrongPassword));
     }
 
     [Fact]

@@ -90,7 +90,8 @@ public sealed class ManagedPolicyStore
         {
             current = _current;
             if (current is not { LockLocal: true }) return UnlockResult.NotManaged;   // non serve sbloccare
-            if (_time.GetUtcNow() < _lockedOutUntil) return UnlockResult.TooManyAttempts;
+            if (_time.GetUtcNow() < _lockedOutUntil || _failures >= MaxFailures) return UnlockResult.TooManyAttempts;
+            _failures++;   // contato prima della verifica: i tentativi in corso valgono già
         }
         var hash = current.UnlockHash;
         var ok = hash is not null && Pbkdf2.Check(password ?? "", hash);
@@ -103,7 +104,7 @@ public sealed class ManagedPolicyStore
                 _unlockedUntil = _time.GetUtcNow() + UnlockDuration;
                 return UnlockResult.Unlocked;
             }
-            if (++_failures >= MaxFailures)
+            if (_failures >= MaxFailures)
             {
                 _failures = 0;
                 _lockedOutUntil = _time.GetUtcNow() + Lockout;
