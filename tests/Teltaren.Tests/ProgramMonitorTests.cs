@@ -41,6 +41,9 @@ public sealed class ProgramMonitorTests : IDisposable
         source.Programs.RemoveAll(p => p.Name == "New");
         Assert.Empty(monitor.Poll(t.AddHours(2)));
         Assert.True(Assert.Single(monitor.Recent()).Removed);
+
+        source.Programs.Add(Program("New", "Acme"));
+        Assert.False(Assert.Single(monitor.Poll(t.AddHours(3))).Removed);
     }
 
     [Fact]

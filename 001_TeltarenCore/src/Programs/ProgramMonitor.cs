@@ -99,7 +99,7 @@ public sealed class ProgramMonitor
 
         // Return the added items as carried in the recent list (now with Bundled/InstalledWith set).
         var addedIds = added.Select(a => a.Id).ToHashSet();
-        return state.Recent.Where(r => addedIds.Contains(r.Id)).ToList();
+        return state.Recent.Where(r => addedIds.Contains(r.Id) && !r.Removed).ToList();
     }
 
     /// <remarks>
