@@ -53,7 +53,7 @@ public static class Teltarenn
                     FileShare.ReadWrite | FileShare.Delete);
                 map[Path.GetFileName(f)] = Convert.ToHexString(SHA256.HashData(s));
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 map[Path.GetFileName(f)] = "illeggibile";
             }
