@@ -55,10 +55,11 @@ public static class ScanTargets
         }
 
         // Windows folders are case-insensitive: C:/Windows/Temp and C:/WINDOWS/TEMP are the same
-        // root, and scheduling both scans it twice. Dedupe on the full path, case-folded.
+        // root, and scheduling both scans it twice. Dedupe on the full path, case-folded and
+        // without a trailing separator (the runtime's temp path carries one, the profile's does not).
         foreach ((string path, int depth) r in roots
             .Where(r => r.path.Length > 0)
-            .DistinctBy(r => r.path.ToLowerInvariant()))
+            .DistinctBy(r => Path.TrimEndingDirectorySeparator(r.path).ToLowerInvariant()))
             yield return new ScanRoot(r.path, r.depth);
     }
 
@@ -161,6 +162,7 @@ public static class ScanTargets
                 // the rest of the targets from a quick scan
             }
         }
+        foreach (RegistryKey hive in hives.Skip(2)) hive.Dispose();   // the HKU hives opened above
         return executables;
     }
 
