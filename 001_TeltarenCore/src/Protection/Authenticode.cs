@@ -98,6 +98,7 @@ public static class Authenticode
         }
         finally
         {
+            Marshal.DestroyStructure<WINTRUST_FILE_INFO>(infoPtr);   // la copia del percorso fatta da StructureToPtr
             Marshal.FreeHGlobal(infoPtr);
         }
     }
