@@ -531,6 +531,7 @@ public sealed class ProtectionCoordinator(
                 _ => throw new ArgumentException("Tipo di scansione non valido"),
             };
 
+            _scanCts?.Dispose();   // la scansione precedente è finita
             _scanCts = CancellationTokenSource.CreateLinkedTokenSource(_stopping);
             _runningKind = kind;
             _progress = new ScanProgress();

@@ -74,7 +74,7 @@ public sealed class BrowserPolicyScanner
                         var title = official
                             ? $"{browser}: estensione installata a forza da un criterio"
                             : $"{browser}: estensione installata a forza da fuori dal negozio ufficiale";
-                        found.Add(Finding(title, root, listKey, name, value, official ? severity : Severity.Medium, "Adware.ForcedExtension"));
+                        found.Add(Finding(title, root, listKey, name, value, official ? severity : Severity.High, "Adware.ForcedExtension"));
                     }
                 }
             }

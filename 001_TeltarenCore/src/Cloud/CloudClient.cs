@@ -24,6 +24,7 @@ public sealed class CloudClient
     private readonly ILogger _log;
     private readonly TeltarenOptions _all;
     private Guid? _deviceHeaders;
+    private readonly object _headersLock = new();
 
     public CloudClient(HttpClient http, TeltarenOptions options, ILogger<CloudClient>? log = null)
     {
@@ -43,12 +44,15 @@ public sealed class CloudClient
     private void EnsureDeviceHeaders()
     {
         var creds = DeviceIdentity.Load(_all);
-        if (creds is null || _deviceHeaders == creds.DeviceId) return;
-        _http.DefaultRequestHeaders.Remove("X-Teltaren-Device");
-        _http.DefaultRequestHeaders.Remove("X-Teltaren-Device-Secret");
-        _http.DefaultRequestHeaders.Add("X-Teltaren-Device", creds.DeviceId.ToString());
-        _http.DefaultRequestHeaders.Add("X-Teltaren-Device-Secret", creds.DeviceSecret);
-        _deviceHeaders = creds.DeviceId;
+        lock (_headersLock)
+        {
+            if (creds is null || _deviceHeaders == creds.DeviceId) return;
+            _http.DefaultRequestHeaders.Remove("X-Teltaren-Device");
+            _http.DefaultRequestHeaders.Remove("X-Teltaren-Device-Secret");
+            _http.DefaultRequestHeaders.Add("X-Teltaren-Device", creds.DeviceId.ToString());
+            _http.DefaultRequestHeaders.Add("X-Teltaren-Device-Secret", creds.DeviceSecret);
+            _deviceHeaders = creds.DeviceId;
+        }
     }
 
     /// <summary>Enroll del dispositivo nella flotta (ritorna null se non registrabile).</summary>
@@ -183,7 +187,7 @@ public sealed class CloudClient
             return await _http.GetFromJsonAsync<SignatureFile>(
                 $"api/v1/signatures?since={sinceVersion}", Json, ct);
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException { InnerException: TimeoutException })
         {
             _log.LogWarning("Aggiornamento firme non riuscito: {Message}", ex.Message);
             return null;

@@ -49,9 +49,10 @@ public sealed class RealTimeProtection : IDisposable
 
         foreach (var root in roots)
         {
+            FileSystemWatcher? watcher = null;
             try
             {
-                var watcher = new FileSystemWatcher(root)
+                watcher = new FileSystemWatcher(root)
                 {
                     IncludeSubdirectories = true,
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
@@ -67,6 +68,7 @@ public sealed class RealTimeProtection : IDisposable
             }
             catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
             {
+                watcher?.Dispose();
                 _log.LogWarning("Impossibile osservare {Root}: {Message}", root, ex.Message);
             }
         }

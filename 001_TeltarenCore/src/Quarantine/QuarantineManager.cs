@@ -125,6 +125,9 @@ public sealed class QuarantineManager
                 var dir = Path.GetDirectoryName(target)!;
                 var name = Path.GetFileNameWithoutExtension(target) + " (ripristinato)" + Path.GetExtension(target);
                 target = Path.Combine(dir, name);
+                // e nemmeno un file già ripristinato da un'altra voce con lo stesso percorso
+                for (var n = 2; File.Exists(target); n++)
+                    target = Path.Combine(dir, $"{Path.GetFileNameWithoutExtension(item.OriginalPath)} (ripristinato {n}){Path.GetExtension(item.OriginalPath)}");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             var key = await File.ReadAllBytesAsync(Path.Combine(_dir, id + ".key"), ct);
