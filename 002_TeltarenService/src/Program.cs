@@ -14,7 +14,7 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
     Args = args,
     ContentRootPath = AppContext.BaseDirectory,
 });
-builder.Services.AddWindowsService(o => o.ServiceName = Teltarenn.MainService);
+builder.Services.AddWindowsService(o => o.ServiceName = Watchdog.MainService);
 
 // appsettings.json e riga di comando, poi le scelte fatte dall'interfaccia, che valgono sopra.
 var options = builder.Configuration.GetSection("Teltaren").Get<TeltarenOptions>() ?? new TeltarenOptions();

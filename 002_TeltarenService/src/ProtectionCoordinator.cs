@@ -69,7 +69,7 @@ public sealed class ProtectionCoordinator(
                 LastScanDetections: _lastReport?.Detections.Count ?? 0,
                 QuarantineCount: quarantine.List().Count,
                 QuarantinePotentiallyUnwanted: options.QuarantinePotentiallyUnwanted,
-                TamperAlert: Teltarenn.ReadTamperAlert(options)?.What,
+                TamperAlert: Watchdog.ReadTamperAlert(options)?.What,
                 SubmitUnknownSamples: options.Cloud.SubmitUnknownSamples,
                 ManagedBy: policies.Current?.ManagedBy,
                 SettingsLocked: policies.IsLocked,

@@ -14,16 +14,16 @@ public sealed class TamperWatch(TeltarenOptions options, ILogger<TamperWatch> lo
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var installDir = AppContext.BaseDirectory;
-        var baseline = Teltarenn.Fingerprint(installDir);
+        var baseline = Watchdog.Fingerprint(installDir);
         using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));
         while (await timer.WaitForNextTickAsync(stoppingToken))
         {
-            if (Teltarenn.InMaintenance(options, DateTime.UtcNow)) continue;
-            var now = Teltarenn.Fingerprint(installDir);
-            var changes = Teltarenn.Changes(baseline, now);
+            if (Watchdog.InMaintenance(options, DateTime.UtcNow)) continue;
+            var now = Watchdog.Fingerprint(installDir);
+            var changes = Watchdog.Changes(baseline, now);
             if (changes.Count == 0) continue;
             log.LogError("Manomissione dei file del programma: {Files}", string.Join(", ", changes));
-            Teltarenn.RaiseTamperAlert(options, "File del programma modificati: " + string.Join(", ", changes));
+            Watchdog.RaiseTamperAlert(options, "File del programma modificati: " + string.Join(", ", changes));
             baseline = now;
         }
     }

@@ -98,7 +98,7 @@ public sealed class UpdateService(
             using (var target = File.Create(script))
                 source.CopyTo(target);
 
-            var maintenance = Teltarenn.MaintenanceFile(options);
+            var maintenance = Watchdog.MaintenanceFile(options);
             File.WriteAllText(maintenance, "aggiornamento " + staged.Manifest.Version);
 
             var start = new ProcessStartInfo

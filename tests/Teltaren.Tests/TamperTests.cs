@@ -15,15 +15,15 @@ public sealed class TamperTests : IDisposable
         File.WriteAllText(Path.Combine(_root, "a.dll"), "a");
         File.WriteAllText(Path.Combine(_root, "b.exe"), "b");
         File.WriteAllText(Path.Combine(_root, "note.txt"), "non conta");
-        var baseline = Teltarenn.Fingerprint(_root);
+        var baseline = Watchdog.Fingerprint(_root);
 
         File.WriteAllText(Path.Combine(_root, "a.dll"), "modificata");
         File.Delete(Path.Combine(_root, "b.exe"));
         File.WriteAllText(Path.Combine(_root, "c.dll"), "nuova");
         File.WriteAllText(Path.Combine(_root, "note.txt"), "cambiata");
 
-        Assert.Equal(["a.dll", "b.exe", "c.dll"], Teltarenn.Changes(baseline, Teltarenn.Fingerprint(_root)));
-        Assert.Empty(Teltarenn.Changes(baseline, baseline));
+        Assert.Equal(["a.dll", "b.exe", "c.dll"], Watchdog.Changes(baseline, Watchdog.Fingerprint(_root)));
+        Assert.Empty(Watchdog.Changes(baseline, baseline));
     }
 
     [Fact]
@@ -31,9 +31,9 @@ public sealed class TamperTests : IDisposable
     {
         var options = new TeltarenOptions { DataDirectory = _root };
         var now = DateTime.UtcNow;
-        Assert.False(Teltarenn.InMaintenance(options, now));
-        File.WriteAllText(Teltarenn.MaintenanceFile(options), "aggiornamento");
-        Assert.True(Teltarenn.InMaintenance(options, now));
-        Assert.False(Teltarenn.InMaintenance(options, now + Teltarenn.MaintenanceTimeout + TimeSpan.FromMinutes(1)));
+        Assert.False(Watchdog.InMaintenance(options, now));
+        File.WriteAllText(Watchdog.MaintenanceFile(options), "aggiornamento");
+        Assert.True(Watchdog.InMaintenance(options, now));
+        Assert.False(Watchdog.InMaintenance(options, now + Watchdog.MaintenanceTimeout + TimeSpan.FromMinutes(1)));
     }
 }

@@ -9,7 +9,7 @@ namespace Teltaren.Core.Protection;
 /// Vigilanza reciproca dei due servizi: lock di manutenzione, impronte degli eseguibili
 /// installati e segnalazione delle manomissioni.
 /// </summary>
-public static class Teltarenn
+public static class Watchdog
 {
     public const string MainService = "TeltarenService";
     public const string GuardService = "TeltarenGuard";
