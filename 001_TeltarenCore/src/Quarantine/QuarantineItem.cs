@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using Teltaren.Core.Signatures;
-
 namespace Teltaren.Core.Quarantine;
 
 /// <summary>A quarantined item's record.</summary>
