@@ -1,13 +1,13 @@
 namespace Teltaren.Core.Browser;
 
-/// <summary>통지(알림) 권한을 요청할 수 있는 사이트 하나와, 그 권한의 현재 상태.</summary>
-/// <param name="Id">사이트 식별자.</param>
-/// <param name="Origin">검사 표준 오리진(예: https://site.example).</param>
-/// <param name="Host">검사용 호스트(비교·표시용).</param>
-/// <param name="Suspicious">의심 여부(판단 근거가 남습니다).</param>
-/// <param name="Reason">의심으로 본 근거.</param>
-/// <param name="File">설정을 담고 있는 실제 파일 경로.</param>
-/// <param name="Kind">설정 종류.</param>
+/// <summary>Un sito che può chiedere il permesso di mandare notifiche, e lo stato attuale del permesso.</summary>
+/// <param name="Id">Identificativo del sito.</param>
+/// <param name="Origin">Origine in forma canonica (es. https://sito.example).</param>
+/// <param name="Host">Host (per i confronti e da mostrare).</param>
+/// <param name="Suspicious">Se è sospetto (il motivo resta in Reason).</param>
+/// <param name="Reason">Perché è giudicato sospetto.</param>
+/// <param name="File">Il file vero che contiene l'impostazione.</param>
+/// <param name="Kind">Tipo di impostazione.</param>
 public sealed record NotificationSite(
     string Id, string Browser, string User, string Profile,
     string Origin, string Host,
@@ -16,17 +16,17 @@ public sealed record NotificationSite(
     bool Unused = false,
     double? Engagement = null, int? Shown = null, int? Clicked = null);
 
-/// <summary>되돌리기에 필요한 기록.</summary>
+/// <summary>Quello che serve per annullare la correzione.</summary>
 public sealed record NotificationFix(
     Guid Id, NotificationSite Site,
-    string OriginalJson,              // 원래 프로필의 JSON 전체.
-    long? OriginalPermission,         // notifications의 원래 숫자(없었으면 null).
+    string OriginalJson,              // Il JSON originale intero del profilo.
+    long? OriginalPermission,         // Il valore originale di notifications (null se non c'era).
     DateTimeOffset FixedAt,
-    string? PolicyKey = null,         // 무엇에 근거해 바꿨는지(어떤 정책 항목).
-    string? PolicyName = null,        // 정책 이름.
-    bool FileChanged = true);         // 파일이 실제로 바뀌었는지.
+    string? PolicyKey = null,         // In base a cosa è stato cambiato (quale voce del criterio).
+    string? PolicyName = null,        // Nome del criterio.
+    bool FileChanged = true);         // Se il file è stato cambiato davvero.
 
-/// <summary>차단 결과.</summary>
+/// <summary>Esito del blocco.</summary>
 public sealed record BlockResult(
     IReadOnlyList<NotificationFix> Blocked,
     IReadOnlyList<string> BrowsersToClose,
