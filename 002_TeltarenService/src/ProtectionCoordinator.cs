@@ -449,7 +449,7 @@ public sealed class ProtectionCoordinator(
     /// <summary>Everything that writes an uninstall entry: nothing can be installed without it.</summary>
     public IReadOnlyList<InstalledProgram> ListPrograms()
     {
-        // The pannello asks on its own while it is open; the poll is doing the same thing.
+        // The panel asks on its own while it is open; the poll is doing the same thing.
         lock (_programsLock)
             return Programs()?.Recent() ?? [];
     }
@@ -460,11 +460,11 @@ public sealed class ProtectionCoordinator(
     /// </summary>
     private void CheckPrograms()
     {
-        IReadOnlyList<InstalledProgram> before;
+        IReadOnlyList<InstalledProgram> added;
         try
         {
             lock (_programsLock)
-                before = Programs()?.Poll(DateTimeOffset.UtcNow) ?? [];
+                added = Programs()?.Poll(DateTimeOffset.UtcNow) ?? [];
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
@@ -472,7 +472,7 @@ public sealed class ProtectionCoordinator(
             return;
         }
 
-        foreach (var program in before)
+        foreach (var program in added)
         {
             log.LogInformation("Programma installato: {Name} {Version} ({Publisher}, {Scope})",
                 program.Name, program.Version, program.Publisher, program.Scope);
