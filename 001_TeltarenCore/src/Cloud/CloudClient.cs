@@ -33,7 +33,7 @@ public sealed class CloudClient
         _all = options;
         _log = log ?? NullLogger<CloudClient>.Instance;
         if (!string.IsNullOrEmpty(_options.BaseUrl))
-            _http.BaseAddress = new Uri(_options.BaseUrl!.TrimEnd('/') + "/");
+            _http.BaseAddress = new Uri(_options.BaseUrl.TrimEnd('/') + "/");
         _http.Timeout = _options.Timeout;
         if (!string.IsNullOrEmpty(_options.ApiKey))
             _http.DefaultRequestHeaders.Add("X-Teltaren-Key", _options.ApiKey);
@@ -132,7 +132,7 @@ public sealed class CloudClient
     {
         EnsureDeviceHeaders();
         using var resp = await _http.GetAsync("api/v1/updates/latest", ct);
-        if (resp.StatusCode == System.Net.HttpStatusCode.NotFound) return null;
+        if (resp.StatusCode == HttpStatusCode.NotFound) return null;
         resp.EnsureSuccessStatusCode();
         return await resp.Content.ReadFromJsonAsync<Updates.SignedManifest>(Json, ct);
     }

@@ -68,8 +68,8 @@ public static class ScanTargets
     {
         foreach (string image in RunningProcessImages())
             yield return new ScanRoot(image, 0);
-        foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives())
-            if (drive.DriveType == System.IO.DriveType.Fixed && drive.IsReady)
+        foreach (DriveInfo drive in DriveInfo.GetDrives())
+            if (drive.DriveType == DriveType.Fixed && drive.IsReady)
                 yield return new ScanRoot(drive.RootDirectory.FullName);
     }
 
